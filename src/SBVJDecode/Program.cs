@@ -28,7 +28,7 @@ namespace SBVJDecode
 				}
 			} else if (thing is double)
 			{
-				if (Double.IsInfinity((double)thing)) { infs++; return Double.MaxValue; }
+				if (Double.IsInfinity((double)thing)) { infs++; return (double)thing > 0 ? Double.MaxValue : Double.MinValue; }
 			}
 
 			return thing;
@@ -55,7 +55,7 @@ namespace SBVJDecode
 
 			string fileType = String.Empty;
 
-			using (var fileReader = new BinaryReader(File.Open(inputFile, FileMode.Open)))
+			using (var fileReader = new BinaryReader(File.Open(inputFile, FileMode.Open, FileAccess.Read)))
 			{
 				fileType = new string(fileReader.ReadChars(4));
 			}
@@ -67,7 +67,7 @@ namespace SBVJDecode
 
 				Console.WriteLine("Converting {0}, a SBVJ file, to {1}.", inputFile, outputFile);
 
-				var obj = Json5.Deserialize(new BinaryReader(File.Open(inputFile, FileMode.Open))) as JsonObj;
+				var obj = Json5.Deserialize(new BinaryReader(File.Open(inputFile, FileMode.Open, FileAccess.Read))) as JsonObj;
 				obj["__sourceFile"] = inputFile; // Store the original file's path (sort of) to reuse it later.
 
 				GoOverInfinity(obj["__content"]);

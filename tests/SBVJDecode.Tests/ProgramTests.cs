@@ -39,16 +39,17 @@ namespace SBVJDecode.Tests
 		public void SbvjToJson()
 		{
 			string input = Path.Combine(dir, "file.player"), json = Path.Combine(dir, "out.json");
-			File.WriteAllBytes(input, Bytes("SBVJ01"u8.ToArray(), "Player", 1, new byte[] { 0, 0, 0, 30 }, 7, 10,
-				"neg", 4, new byte[] { 0x84, 0x57 }, "whole", 2, 1.0, "frac", 2, 2.5, "inf", 2, double.PositiveInfinity, "nan", 2, double.NaN,
+			File.WriteAllBytes(input, Bytes("SBVJ01"u8.ToArray(), "Player", 1, new byte[] { 0, 0, 0, 30 }, 7, 11,
+				"neg", 4, new byte[] { 0x84, 0x57 }, "whole", 2, 1.0, "frac", 2, 2.5, "inf", 2, double.PositiveInfinity, "ninf", 2, double.NegativeInfinity, "nan", 2, double.NaN,
 				"name", 5, "Ünï☆", "ok", 3, 1, "none", 1, "list", 6, 2, 4, 2, 5, "x", "map", 7, 1, "a", 3, 0));
+			File.SetAttributes(input, FileAttributes.ReadOnly); // The program only reads it.
 
 			Run(input, json);
 
-			Assert.Contains("Found 1 infinite value(s)", output.ToString());
+			Assert.Contains("Found 2 infinite value(s)", output.ToString());
 			string text = File.ReadAllText(json);
 			Assert.StartsWith("{\n  \"__id\"", text);
-			Assert.Equal("""{"__id":"Player","__version":30,"__content":{"neg":-300,"whole":1.0,"frac":2.5,"inf":1.7976931348623157E+308,"nan":NaN,"name":"Ünï☆","ok":true,"none":null,"list":"""
+			Assert.Equal("""{"__id":"Player","__version":30,"__content":{"neg":-300,"whole":1.0,"frac":2.5,"inf":1.7976931348623157E+308,"ninf":-1.7976931348623157E+308,"nan":NaN,"name":"Ünï☆","ok":true,"none":null,"list":"""
 				+ $$$"""[1,"x"],"map":{"a":false}},"__sourceFile":"{{{input}}}"}""", Regex.Replace(text, @"\s", ""));
 		}
 
