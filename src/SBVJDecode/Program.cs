@@ -14,7 +14,7 @@ namespace SBVJDecode
 		{
 			if (thing is JsonObj)
 			{
-				var keys = (((JsonObj)thing) as JsonObj).Keys.ToList<string>();
+				var keys = (thing as JsonObj).Keys.ToList<string>();
 
 				foreach (var x in keys)
 				{
@@ -67,7 +67,7 @@ namespace SBVJDecode
 
 				Console.WriteLine("Converting {0}, a SBVJ file, to {1}.", inputFile, outputFile);
 
-				var obj = Json5.Deserialize(new BinaryReader(File.Open(inputFile, FileMode.Open, FileAccess.Read))) as JsonObj;
+				var obj = Json5.Deserialize(new BinaryReader(File.Open(inputFile, FileMode.Open, FileAccess.Read)));
 				obj["__sourceFile"] = inputFile; // Store the original file's path (sort of) to reuse it later.
 
 				GoOverInfinity(obj["__content"]);
