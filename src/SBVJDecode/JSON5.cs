@@ -79,10 +79,8 @@ namespace Dalrenor.Json
 		}
 
 		/* Writes a JsonObj with __id, __version and __content as a SBVJ01 file. */
-		public static void Serialize(BinaryWriter stream, object thing)
+		public static void Serialize(BinaryWriter stream, JsonObj obj)
 		{
-			var obj = thing as JsonObj;
-
 			stream.Write(Encoding.ASCII.GetBytes("SBVJ01"));
 			WriteString(stream, obj["__id"] as string);
 
